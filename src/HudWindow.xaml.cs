@@ -150,7 +150,7 @@ namespace Ducking
                 chip.BorderThickness = new Thickness(2);
             }
             // The lambda captures this item's repo, so each chip selects its own session.
-            chip.MouseLeftButtonUp += (s, e) => Select(it.repo);
+            chip.MouseLeftButtonUp += (s, e) => { Select(it.repo); Opener.Open(it.file, it.cwd, it.repo); };
             var menu = new ContextMenu();
             var hideItem = new MenuItem { Header = "Hide until next message" };
             hideItem.Click += (s, e) => HideRepo(it.repo);
