@@ -19,7 +19,7 @@ public class Player
     public bool Muted { get; set; }
     public bool IsPaused => _paused;
     private readonly System.Windows.Threading.Dispatcher _ui;
-    private readonly string _soundsDir = "C:\\Users\\cydano\\.claude\\hooks\\sounds";
+    private readonly string _soundsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "hooks", "sounds");
 
     private MediaPlayer? _media;
     private TaskCompletionSource<bool>? _playTcs;
