@@ -49,7 +49,7 @@ public class Player
     /// <summary>
     /// A cached full counts only if it was built from this exact text and the file still exists.
     /// </summary>
-    public bool HasFull(Item? it) => it is not null && _full.TryGetValue(it.repo!, out var f) && f.text == it.text && File.Exists(f.file);
+    public bool HasFull(Item? it) => it is not null && _full.TryGetValue(it.repo ?? "", out var f) && f.text == it.text && File.Exists(f.file);
 
     public void Enqueue(Item it)
     {
@@ -68,7 +68,7 @@ public class Player
         var g = ++_gen; _active = true;
         try
         {
-            if (_full.TryGetValue(it.repo!, out var f) && f.text == it.text && File.Exists(f.file))
+            if (_full.TryGetValue(it.repo ?? "", out var f) && f.text == it.text && File.Exists(f.file))
             { App.Log($"full play (cached) {it.repo}"); await PlayFile(g, f.file); return; }
 
             App.Log($"full stream {it.repo}");
@@ -234,13 +234,13 @@ public class Player
         foreach (var it in Store.Items())
         {
             if (string.IsNullOrWhiteSpace(it.summary)) continue;
-            if (_summary.TryGetValue(it.repo!, out var s) && s.text == it.summary && File.Exists(s.file)) continue;
+            if (_summary.TryGetValue(it.repo ?? "", out var s) && s.text == it.summary && File.Exists(s.file)) continue;
             _buildingFull = true;
             string? flog = null;
             try
             {
                 flog = await BuildTts(it.summary!);
-                if (flog != null) { CacheSummary(it.repo!, it.summary!, flog); App.Log($"prebuilt summary {it.repo}"); }
+                if (flog != null) { CacheSummary(it.repo ?? "", it.summary!, flog); App.Log($"prebuilt summary {it.repo}"); }
             }
             catch { }
             finally { _buildingFull = false; }
@@ -253,7 +253,7 @@ public class Player
         foreach (var it in Store.Items())
         {
             if (string.IsNullOrWhiteSpace(it.text)) continue;
-            if (_full.TryGetValue(it.repo!, out var f) && f.text == it.text && File.Exists(f.file)) continue;
+            if (_full.TryGetValue(it.repo ?? "", out var f) && f.text == it.text && File.Exists(f.file)) continue;
             target = it; break;
         }
         if (target is null) return;
@@ -262,7 +262,7 @@ public class Player
         try
         {
             file = await BuildTts(target.text!);
-            if (file != null) { CacheFull(target.repo!, target.text!, file); App.Log($"prebuilt full {target.repo}"); }
+            if (file != null) { CacheFull(target.repo ?? "", target.text!, file); App.Log($"prebuilt full {target.repo}"); }
         }
         catch { }
         finally { _buildingFull = false; }
@@ -302,7 +302,7 @@ public class Player
             : "Update from " + (string.IsNullOrWhiteSpace(it.repo) ? "your project" : it.repo) + ".";
         // The cache key is the repo but a hit also requires identical text, so a changed summary
         // rebuilds.
-        if (_summary.TryGetValue(it.repo!, out var e) && e.text == text && File.Exists(e.file)) return e.file;
+        if (_summary.TryGetValue(it.repo ?? "", out var e) && e.text == text && File.Exists(e.file)) return e.file;
         var file = await BuildTts(text);
         if (file == null && g == _gen)  // one quiet retry after a short pause, then give up silently
         {
@@ -316,7 +316,7 @@ public class Player
             App.Log($"voice skipped (tts null) {it.repo}");
             return null;
         }
-        CacheSummary(it.repo!, text, file);
+        CacheSummary(it.repo ?? "", text, file);
         return file;
     }
 
