@@ -274,7 +274,7 @@ namespace Ducking
         {
             try
             {
-                var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 // An existing Run entry is never overwritten, so a moved executable keeps its old
                 // path.
                 if (key != null && key.GetValue("Ducking") == null)
