@@ -236,17 +236,17 @@ public class Player
             if (string.IsNullOrWhiteSpace(it.summary)) continue;
             if (_summary.TryGetValue(it.repo ?? "", out var s) && s.text == it.summary && File.Exists(s.file)) continue;
             _buildingFull = true;
-            string? flog = null;
+            string? summaryFile = null;
             try
             {
-                flog = await BuildTts(it.summary!);
-                if (flog != null) { CacheSummary(it.repo ?? "", it.summary!, flog); App.Log($"prebuilt summary {it.repo}"); }
+                summaryFile = await BuildTts(it.summary!);
+                if (summaryFile != null) { CacheSummary(it.repo ?? "", it.summary!, summaryFile); App.Log($"prebuilt summary {it.repo}"); }
             }
             catch { }
             finally { _buildingFull = false; }
             // Re-kick only on success; a failed build stops the pass until the next idle kick
             // instead of retrying in a loop.
-            if (flog != null && !_active && !_paused) _ = MaybePrebuildFull();
+            if (summaryFile != null && !_active && !_paused) _ = MaybePrebuildFull();
             return; // one at a time; the continuation re-kicks the pass
         }
         Item? target = null;

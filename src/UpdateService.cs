@@ -34,28 +34,28 @@ public static class UpdateService
                 await resp.Content.CopyToAsync(fs);
             }
 
-            var jf = AppContext.BaseDirectory.TrimEnd('\\', '/');
-            var exe = Path.Combine(jf, "Ducking.exe");
+            var appDir = AppContext.BaseDirectory.TrimEnd('\\', '/');
+            var exe = Path.Combine(appDir, "Ducking.exe");
             var script = Path.Combine(Path.GetTempPath(), "duck-update-" + ts + ".ps1");
             var zipPs = zip.Replace("'", "''");
-            var jfPs = jf.Replace("'", "''");
+            var appDirPs = appDir.Replace("'", "''");
             var exePs = exe.Replace("'", "''");
             var remotePs = remote.Replace("'", "''");
 
-            var updateScript0 = $@"
+            var updateScript = $@"
 $deadline=[DateTime]::UtcNow.AddSeconds(30)
 while ((Get-Process -Name 'Ducking' -ErrorAction SilentlyContinue) -and [DateTime]::UtcNow -lt $deadline) {{ Start-Sleep -Milliseconds 300 }}
 Start-Sleep -Seconds 1
 try {{
-    Expand-Archive -LiteralPath '{zipPs}' -DestinationPath '{jfPs}' -Force
-    $vf = Join-Path '{jfPs}' 'version.txt'
+    Expand-Archive -LiteralPath '{zipPs}' -DestinationPath '{appDirPs}' -Force
+    $vf = Join-Path '{appDirPs}' 'version.txt'
     if ((Test-Path $vf) -and ((Get-Content $vf -Raw).Trim() -eq '{remotePs}')) {{ Start-Process -FilePath '{exePs}' -ErrorAction SilentlyContinue }}
 }} catch {{ }}
 Remove-Item -LiteralPath '{zipPs}' -Force -ErrorAction SilentlyContinue
 Remove-Item -LiteralPath $MyInvocation.MyCommand.Path -Force -ErrorAction SilentlyContinue
 ".Trim();
 
-            await File.WriteAllTextAsync(script, updateScript0);
+            await File.WriteAllTextAsync(script, updateScript);
             Process.Start(new ProcessStartInfo
             {
                 FileName = "powershell.exe",
