@@ -22,8 +22,7 @@ namespace Ducking
 
             if (LooksLikeCode(raw)) return "This looks like code, so there's nothing to read out.";
 
-            var cleaned = Clean(raw);
-            return cleaned;
+            return Clean(raw);
         }
 
         // Mostly structure (more than 8% code symbols in 24+ chars) reads badly aloud.
