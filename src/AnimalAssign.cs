@@ -17,7 +17,7 @@ namespace Ducking
         /// than the working directory.
         /// </summary>
         static string IconsDir => Path.Combine(AppContext.BaseDirectory, "icons");
-        static string SoundsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "hooks", "sounds");
+        internal static string SoundsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "hooks", "sounds");
 
         /// <summary>All animals that have both an icon png and a sound wav.</summary>
         public static List<string> Available()

@@ -19,7 +19,6 @@ public class Player
     public bool Muted { get; set; }
     public bool IsPaused => _paused;
     private readonly System.Windows.Threading.Dispatcher _ui;
-    private readonly string _soundsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "hooks", "sounds");
 
     private MediaPlayer? _media;
     private TaskCompletionSource<bool>? _playTcs;
@@ -343,7 +342,7 @@ public class Player
     {
         if (g != _gen) return;
         var a = Config.AnimalFor(it.repo, it.sound ?? "");
-        var file = Path.Combine(_soundsDir, a + ".wav");
+        var file = Path.Combine(AnimalAssign.SoundsDir, a + ".wav");
         // Duck sound plays only when NoDuck is off and a wav named after the animal exists;
         // otherwise it is silently skipped.
         if (!Config.NoDuck && !string.IsNullOrEmpty(a) && File.Exists(file)) await PlayFile(g, file);
